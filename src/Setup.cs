@@ -1,0 +1,14 @@
+using Lofelt.NiceVibrations;
+using UnityEngine;
+
+public class Setup : MonoBehaviour
+{
+    void Start()
+    {
+    }
+
+    void Update()
+    {
+        
+    }
+}
