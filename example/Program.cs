@@ -47,51 +47,58 @@ internal static class Program
         {
             string[] words = line.Split(' ');
             string rest = line.Length > words[0].Length ? line.Substring(words[0].Length + 1) : "";
-            switch (words[0])
+            try
             {
-                case "ip":
-                case "port":
-                case "room":
-                    fields[words[0]].text = rest;
-                    break;
-                case "play":
-                case "create":
-                case "join":
-                case "leave":
-                    Button button = buttons[words[0]];
-                    bool onRoomPanel = words[0] == "create" || words[0] == "join";
-                    if (button.gameObject.activeSelf && canvas.activeSelf && (!onRoomPanel || roomPanel.activeSelf))
-                        button.onClick.Invoke();
-                    else
-                        Console.WriteLine($"The {words[0]} button is hidden and can't be clicked.");
-                    break;
-                case "move":
-                    Input.axes["Horizontal"] = float.Parse(words[1]);
-                    Input.axes["Vertical"] = float.Parse(words[2]);
-                    break;
-                case "guest":
-                    if (!guests.TryGetValue(words[1], out ClientManager guest))
-                    {
-                        guests[words[1]] = guest = new ClientManager(networkManager);
-                        guest.StartConnection("127.0.0.1", serverPort);
-                        Frame();
-                    }
-                    PlayerNetwork player = guest.Connection.FirstObject.GetComponent<PlayerNetwork>();
-                    if (words[2] == "create") player.SetRoomIdServerRpc(words[3]);
-                    if (words[2] == "join") player.JoinRoomServerRpc(words[3]);
-                    if (words[2] == "leave") player.LeaveRoomServerRpc(false);
-                    if (words[2] == "quit")
-                    {
-                        guest.StopConnection();
-                        guests.Remove(words[1]);
-                    }
-                    break;
-                case "quit":
-                    networkManager.ClientManager.StopConnection();
-                    break;
-                default:
-                    Console.WriteLine($"Unknown command: {line}");
-                    break;
+                switch (words[0])
+                {
+                    case "ip":
+                    case "port":
+                    case "room":
+                        fields[words[0]].text = rest;
+                        break;
+                    case "play":
+                    case "create":
+                    case "join":
+                    case "leave":
+                        Button button = buttons[words[0]];
+                        bool onRoomPanel = words[0] == "create" || words[0] == "join";
+                        if (button.gameObject.activeSelf && canvas.activeSelf && (!onRoomPanel || roomPanel.activeSelf))
+                            button.onClick.Invoke();
+                        else
+                            Console.WriteLine($"The {words[0]} button is hidden and can't be clicked.");
+                        break;
+                    case "move":
+                        Input.axes["Horizontal"] = float.Parse(words[1]);
+                        Input.axes["Vertical"] = float.Parse(words[2]);
+                        break;
+                    case "guest":
+                        if (!guests.TryGetValue(words[1], out ClientManager guest))
+                        {
+                            guests[words[1]] = guest = new ClientManager(networkManager);
+                            guest.StartConnection("127.0.0.1", serverPort);
+                            Frame();
+                        }
+                        PlayerNetwork player = guest.Connection.FirstObject.GetComponent<PlayerNetwork>();
+                        if (words[2] == "create") player.SetRoomIdServerRpc(words[3]);
+                        if (words[2] == "join") player.JoinRoomServerRpc(words[3]);
+                        if (words[2] == "leave") player.LeaveRoomServerRpc(false);
+                        if (words[2] == "quit")
+                        {
+                            guest.StopConnection();
+                            guests.Remove(words[1]);
+                        }
+                        break;
+                    case "quit":
+                        networkManager.ClientManager.StopConnection();
+                        break;
+                    default:
+                        Console.WriteLine($"Unknown command: {line}");
+                        break;
+                }
+            }
+            catch (Exception e) when (e is IndexOutOfRangeException || e is FormatException)
+            {
+                Console.WriteLine($"Can't read: {line}");
             }
             Frame();
             Input.axes.Clear();
