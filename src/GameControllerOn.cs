@@ -13,6 +13,7 @@ public class GameControllerOn : NetworkBehaviour
     public void InitializeGameForRoom(string id, Scene scene, Room room)
     {
         this.room = room;
+        ResetMap();
         foreach (Vector3 position in itemPositions)
         {
             GameObject item = Instantiate(itemPrefab, position, Quaternion.identity);

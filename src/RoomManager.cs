@@ -76,7 +76,7 @@ public class RoomManager : NetworkBehaviour
                 {
                     var roomId = kvp.Key;
                     var room = kvp.Value;
-                    if (!roomScenes.ContainsKey(roomId))
+                    if (!roomScenes.ContainsKey(roomId) && room.SceneLoadData == args.QueueData.SceneLoadData)
                     {
                         roomScenes[roomId] = scene;
                         SpawnObjectForGame(room, scene, roomId);
@@ -133,7 +133,7 @@ public class RoomManager : NetworkBehaviour
                         {
                             room.GameController.ResetMap();
                         }
-                        room.holeObjects[room.Players[0]].ClientWaitGame(room.Players[0]);
+                        room.holeObjects.GetValueOrDefault(room.Players[0])?.ClientWaitGame(room.Players[0]);
                     }
                 }
             }
@@ -304,7 +304,7 @@ public class RoomManager : NetworkBehaviour
 
         Room currentRoom = GetRoomById(roomId);
 
-        if (pendingRooms.Keys.Contains(roomId))
+        if (pendingRooms.Keys.Contains(roomId) && currentRoom.Players.Count == 1)
         {
             pendingRooms.Remove(roomId);
         }
@@ -351,7 +351,7 @@ public class RoomManager : NetworkBehaviour
         }
         else if (currentRoom.Players.Count > 0)
         {
-            currentRoom.holeObjects[currentRoom.Players[0]].ClientWaitGame(currentRoom.Players[0]);
+            currentRoom.holeObjects.GetValueOrDefault(currentRoom.Players[0])?.ClientWaitGame(currentRoom.Players[0]);
         }
     }
 
@@ -370,6 +370,7 @@ public class RoomManager : NetworkBehaviour
             ReplaceScenes = ReplaceOption.OnlineScene,
             Options = new LoadOptions { LocalPhysics = LocalPhysicsMode.Physics2D, AllowStacking = true, AutomaticallyUnload = true }
         };
+        room.SceneLoadData = sld;
 
         base.SceneManager.LoadConnectionScenes(room.Players.ToArray(), sld);
 

@@ -2,7 +2,8 @@
 // client share this process. No socket is opened and no traffic leaves the machine; a client
 // reaches the server when its address is this machine's and its port is the one the server
 // listens on. [ServerRpc] and [TargetRpc] calls are held and run at the next tick, as messages
-// would arrive; a [TargetRpc] for a client on another machine does not run here.
+// would arrive; a [TargetRpc] for a client on another machine does not run here. A scene takes
+// a frame to load: a load asked for in one tick ends at the end of the next.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,6 +57,7 @@ namespace FishNet.Managing
         {
             clients.ToList().ForEach(c => c.Tick());
             Rpc.RunHeld();
+            SceneManager.Tick();
         }
     }
 
@@ -175,6 +177,7 @@ namespace FishNet.Managing.Scened
     {
         private int nextHandle = 1;
         private readonly Dictionary<int, List<NetworkConnection>> sceneConnections = new Dictionary<int, List<NetworkConnection>>();
+        private List<Action> loading = new List<Action>(), loaded = new List<Action>();
 
         public event Action<SceneLoadEndEventArgs> OnLoadEnd;
 
@@ -191,7 +194,18 @@ namespace FishNet.Managing.Scened
             }
             var scene = new Scene { name = lookup.Name, handle = nextHandle++ };
             sceneConnections[scene.handle] = conns.ToList();
-            OnLoadEnd?.Invoke(new SceneLoadEndEventArgs { LoadedScenes = new[] { scene } });
+            loading.Add(() => OnLoadEnd?.Invoke(new SceneLoadEndEventArgs
+            {
+                QueueData = new LoadQueueData { SceneLoadData = sceneLoadData },
+                LoadedScenes = new[] { scene },
+            }));
+        }
+
+        internal void Tick()
+        {
+            List<Action> ending = loaded;
+            (loaded, loading) = (loading, new List<Action>());
+            ending.ForEach(end => end());
         }
     }
 
@@ -223,8 +237,14 @@ namespace FishNet.Managing.Scened
         public bool AutomaticallyUnload;
     }
 
+    public class LoadQueueData
+    {
+        public SceneLoadData SceneLoadData;
+    }
+
     public struct SceneLoadEndEventArgs
     {
+        public LoadQueueData QueueData;
         public Scene[] LoadedScenes;
     }
 }

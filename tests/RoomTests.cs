@@ -20,7 +20,7 @@ public class RoomTests
     public void JoinStartsTheGameInTheRoomScene()
     {
         string output = Start.Connected("room none", "join", "guest c create full", "guest d join full", "room full", "join",
-            "guest b create r1", "room r1", "join", "move 1 0");
+            "guest b create r1", "room r1", "join", "move 0 0", "move 1 0");
         string[] frames = Start.Frames(output);
 
         Assert.StartsWith("Room not exists!", frames[1]);
@@ -28,8 +28,13 @@ public class RoomTests
         Assert.Contains("Spawn Hold for player : Id [3]", output);
         Assert.Contains("Spawn Hold for player : Id [0]", output);
         Assert.Contains("Spawned 3 map items for room r1", output);
-        Assert.EndsWith("lobby hidden | hole (5, 0, 5)", frames[8]);
-        Assert.EndsWith("hole (5.5, 0, 5)", frames[9]);
+        Assert.Equal("Joining room 'r1'... | lobby hidden", frames[8]);
+        Assert.EndsWith("hole (5, 0, 5)", frames[9]);
+        Assert.EndsWith("hole (5.5, 0, 5)", frames[10]);
+
+        // Two rooms loading at once: each gets its own scene.
+        output = Start.Connected("guest b create r1", "guest c create r2", "room r2", "guest d join r1", "join", "move 0 0");
+        Assert.Contains("Scene of hole : 2", output);
     }
 
     [Fact]
@@ -47,15 +52,20 @@ public class RoomTests
     [Fact]
     public void APlayerLeavingARunningGameMakesTheOtherWaitUntilSomeoneJoins()
     {
-        string output = Start.Connected("guest b create r1", "room r1", "join", "guest b quit", "move 1 0", "guest c join r1", "move 1 0");
+        string output = Start.Connected("guest b create r1", "room r1", "join", "move 0 0", "guest b quit", "move 1 0", "guest c join r1", "move 1 0");
         string[] frames = Start.Frames(output);
 
         Assert.Contains("Despawned HoleControllerOn for player 1 in room r1", output);
-        Assert.EndsWith("hole (5, 0, 5)", frames[4]);
+        Assert.EndsWith("hole (5, 0, 5)", frames[5]);
         Assert.Contains("Loading player 2 into existing OnlineMode scene (handle: 1) for room r1", output);
         Assert.Equal(2, output.Split("Spawned 3 map items for room r1").Length - 1);
-        Assert.EndsWith("hole (0, 0, 0)", frames[5]);
-        Assert.EndsWith("hole (0.5, 0, 0)", frames[6]);
+        Assert.EndsWith("hole (0, 0, 0)", frames[6]);
+        Assert.EndsWith("hole (0.5, 0, 0)", frames[7]);
+
+        // The other leaves while the scene is still loading: it loads for the one left, who waits.
+        output = Start.Connected("guest b create r1", "room r1", "join", "guest b leave", "guest c join r1", "move 1 0");
+        Assert.DoesNotContain("Spawned 6", output);
+        Assert.EndsWith("hole (0.5, 0, 0)", Start.Frames(output)[5]);
     }
 
     [Fact]
@@ -68,5 +78,6 @@ public class RoomTests
         Assert.Contains("Room r1 is empty and removed.", output);
         Assert.Equal("Disconnected from Server! | lobby hidden", frames[4]);
         Assert.Contains("Room r1 created by 2", output);
+        Assert.DoesNotContain("Error", output);
     }
 }
