@@ -201,18 +201,18 @@ public class RoomManager : NetworkBehaviour
             Vector3 posBegin = 5 * new Vector3(room.Players.Count - 1, 0, room.Players.Count - 1);
             GameObject newObject = Instantiate(holeObject, posBegin, Quaternion.identity);
             base.Spawn(newObject, player, roomScenes[roomId]);
-            PlayerNetwork uiC = player.FirstObject.GetComponent<PlayerNetwork>();
-            HoleControllerOn plyerCTL = newObject.GetComponent<HoleControllerOn>();
-            if (plyerCTL)
+            PlayerNetwork playerNetwork = player.FirstObject.GetComponent<PlayerNetwork>();
+            HoleControllerOn holePlayer = newObject.GetComponent<HoleControllerOn>();
+            if (holePlayer)
             {
-                plyerCTL.roomId = roomId;
-                plyerCTL.ClientUpdateRoomID(player, roomId);
-                room.holeObjects.Add(player, plyerCTL);
+                holePlayer.roomId = roomId;
+                holePlayer.ClientUpdateRoomID(player, roomId);
+                room.holeObjects.Add(player, holePlayer);
             }
             base.SceneManager.LoadConnectionScenes(player, sceneLoadData);
-            if (uiC != null)
+            if (playerNetwork != null)
             {
-                uiC.TargetSetActiveCanvas(player, false);
+                playerNetwork.TargetSetActiveCanvas(player, false);
             }
             if (room.Players.Count == 2)
             {
@@ -225,7 +225,7 @@ public class RoomManager : NetworkBehaviour
                 foreach (var p in room.Players)
                 {
                     room.holeObjects[p].ClientStartGame(p);
-                    if (room.holeObjects[p] == plyerCTL)
+                    if (room.holeObjects[p] == holePlayer)
                     {
                         room.holeObjects[p].SetPositionLocal(p, beginHolePos[i]);
                     }
@@ -266,10 +266,10 @@ public class RoomManager : NetworkBehaviour
                         holePlayer.ClientUpdateRoomID(p, roomId);
                         currentRoom.holeObjects.Add(p, holePlayer); // Lưu HoleControllerOn vào danh sách
                     }
-                    PlayerNetwork uiC = p.FirstObject.GetComponent<PlayerNetwork>();
-                    if (uiC != null)
+                    PlayerNetwork playerNetwork = p.FirstObject.GetComponent<PlayerNetwork>();
+                    if (playerNetwork != null)
                     {
-                        uiC.TargetSetActiveCanvas(p, false);
+                        playerNetwork.TargetSetActiveCanvas(p, false);
                     }
                     i++;
                     Debug.Log("Scene of hole : " + newObject.scene.handle.ToString());
