@@ -183,7 +183,7 @@ public class RoomManager : NetworkBehaviour
 
         Room room = GetRoomById(roomId);
 
-        if (room.Players.Count >= 2)
+        if (room.IsFull)
             return false;
 
         room.Players.Add(player);
@@ -258,7 +258,7 @@ public class RoomManager : NetworkBehaviour
                 {
                     GameObject newObject = Instantiate(holeObject, beginHolePos[i], Quaternion.identity);
                     base.Spawn(newObject, p, loadedScene);
-                    Debug.Log($"Spawn Hold for player : " + p);
+                    Debug.Log("Spawn Hold for player : " + p);
                     HoleControllerOn holePlayer = newObject.GetComponent<HoleControllerOn>();
                     if (holePlayer != null)
                     {
