@@ -59,7 +59,7 @@ public class HomeOnMn : MonoBehaviour
             return;
         }
 
-        if (!ushort.TryParse(enteredPort, out ushort porty))
+        if (!ushort.TryParse(enteredPort, out ushort parsedPort))
         {
             SetNotifyText("Invalid port!");
             return;
@@ -68,7 +68,7 @@ public class HomeOnMn : MonoBehaviour
         Transport transport = InstanceFinder.NetworkManager.TransportManager.Transport;
         transport.SetClientAddress(enteredIp);
 
-        transport.SetPort(porty);
+        transport.SetPort(parsedPort);
 
         InstanceFinder.ClientManager.StartConnection();
         SetNotifyText("Connecting...");
